@@ -104,11 +104,11 @@ public sealed class Device : MonoBehaviour
         message = outcome switch
         { Outcome.Charging => "Charging — keep holding Interact",
           Outcome.Revived => "Revived • battery " + charge + "%",
-          Outcome.NoCharge => "Recharge the defibrillator",
+          Outcome.EmptyBattery => "Recharge the defibrillator",
           Outcome.Busy => "Another revival is in progress",
           Outcome.Interrupted => "Revival interrupted",
-          Outcome.Invalid => "Target unavailable or out of range",
-          Outcome.Failed => "Revival failed — no battery consumed", _ => "Aim at a dead player's head and hold Interact" };
+          Outcome.InvalidTarget => "Target unavailable or out of range",
+          Outcome.RevivalFailed => "Revival failed — no battery consumed", _ => "Aim at a dead player's head and hold Interact" };
         // A zero-progress Charging reply marks the start of a charge and plays its cue once.
         if (outcome == Outcome.Charging && value == 0) audioSource!.PlayOneShot(OriginalAssets.StartCharge);
     }

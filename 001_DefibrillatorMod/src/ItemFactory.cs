@@ -28,7 +28,7 @@ internal static class ItemFactory
             // No donor yet: return and retry later, without setting failed.
             if (donor is not (var template, var prefab, var parts)) return;
             BatteryVisualLogic? donorDisplayTemplate = null;
-            if ((parts & Core.DonorParts.HasBatteryDisplay) == 0)
+            if ((parts & Core.DonorParts.BatteryDisplay) == 0)
             {
                 donorDisplayTemplate = BatteryDisplayFallback.FindTemplate();
                 if (!donorDisplayTemplate)
@@ -124,12 +124,12 @@ internal static class ItemFactory
                 var parts = Parts(definition, prefab);
                 if (Core.DonorRequirements.IsCompatible(parts))
                 {
-                    if ((parts & Core.DonorParts.HasBatteryDisplay) != 0)
+                    if ((parts & Core.DonorParts.BatteryDisplay) != 0)
                         return (definition, prefab, parts);
                     fallback ??= (definition, prefab, parts);
                 }
                 // Only tracker-like entries go into the diagnostic report, so it stays short.
-                if ((parts & Core.DonorParts.CoreTracker) != 0 || definition.name.IndexOf("Tracker", StringComparison.OrdinalIgnoreCase) >= 0)
+                if ((parts & Core.DonorParts.Tracker) != 0 || definition.name.IndexOf("Tracker", StringComparison.OrdinalIgnoreCase) >= 0)
                     candidates.Add(definition.name + ": present=" + parts + "; missing=" + Core.DonorRequirements.Missing(parts));
             }
             catch (Exception error) { candidates.Add(definition.name + ": load failed: " + error.GetBaseException().Message); }
@@ -142,16 +142,16 @@ internal static class ItemFactory
     private static Core.DonorParts Parts(Item definition, GameObject prefab)
     {
         Core.DonorParts parts = 0;
-        if (prefab.GetComponentInChildren<ItemTracker>(true)) parts |= Core.DonorParts.CoreTracker;
+        if (prefab.GetComponentInChildren<ItemTracker>(true)) parts |= Core.DonorParts.Tracker;
         if (prefab.GetComponent<ItemAttributes>()) parts |= Core.DonorParts.Attributes;
         if (prefab.GetComponent<ItemBattery>()) parts |= Core.DonorParts.Battery;
         if (prefab.GetComponent<ItemEquippable>()) parts |= Core.DonorParts.Equippable;
         if (prefab.GetComponent<PhysGrabObject>()) parts |= Core.DonorParts.Physics;
         if (prefab.GetComponent<Rigidbody>()) parts |= Core.DonorParts.Rigidbody;
-        if (prefab.GetComponent<PhotonView>()) parts |= Core.DonorParts.PhotonView;
+        if (prefab.GetComponent<PhotonView>()) parts |= Core.DonorParts.NetworkView;
         if (definition.colorPreset) parts |= Core.DonorParts.ColorPreset;
-        if (prefab.GetComponentInChildren<BatteryVisualLogic>(true)) parts |= Core.DonorParts.HasBatteryDisplay;
-        if (prefab.GetComponentInChildren<ItemReviveItem>(true)) parts |= Core.DonorParts.HasReviveEffect;
+        if (prefab.GetComponentInChildren<BatteryVisualLogic>(true)) parts |= Core.DonorParts.BatteryDisplay;
+        if (prefab.GetComponentInChildren<ItemReviveItem>(true)) parts |= Core.DonorParts.NativeReviver;
         return parts;
     }
 

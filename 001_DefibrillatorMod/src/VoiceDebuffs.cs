@@ -3,7 +3,6 @@ using HarmonyLib;
 using Photon.Pun;
 using UnityEngine;
 using Defibrillator.Core;
-using Object = UnityEngine.Object;
 using Random = UnityEngine.Random;
 
 namespace Defibrillator.Mod;
