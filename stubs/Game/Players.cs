@@ -59,7 +59,7 @@ public class CameraAim : MonoBehaviour {
     public static CameraAim Instance = null!;
     float aimX;
     void Awake() => Instance = this;
-    public void AdditiveAimX(float degrees) { aimX += degrees; EngineLoop.Print($"camera turns {degrees:0.#}° (aim {aimX:0.#}°)"); }
+    public void AdditiveAimX(float degrees) { aimX += degrees; if (degrees != 0) EngineLoop.Print($"camera turns {degrees:0.#}° (aim {aimX:0.#}°)"); }
 }
 
 public class CameraShake : MonoBehaviour {

@@ -48,12 +48,12 @@ namespace Photon.Pun {
         internal static void Send(int[] receivers, string kind, object[] payload) {
             if (receivers.Length == 0) return;
             EngineLoop.Print("packet to " + string.Join(",", receivers) + ": " + kind + " " + Describe(payload));
-            packets.Add(new object[] { LocalPlayer!.ActorNumber, receivers, kind, payload });
+            packets.Add(new object[] { LocalPlayer!.ActorNumber, receivers, kind, payload, Time });
         }
         static string Describe(object? value) => value is object[] list ? "[" + string.Join(", ", list.Select(Describe)) + "]" : Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture) ?? "null";
-        /// <summary>Delivers the packets sent to this peer since its last frame, in the order they were sent.</summary>
+        /// <summary>Delivers, in the order they were sent, the packets for this peer sent before this frame.</summary>
         internal static void Dispatch() {
-            for (var end = packets.Count; read < end; read++) {
+            for (; read < packets.Count && (double)packets[read][4] < Time; read++) {
                 var packet = packets[read];
                 if (!((int[])packet[1]).Contains(LocalPlayer!.ActorNumber)) continue;
                 var payload = (object[])packet[3];

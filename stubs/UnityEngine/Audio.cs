@@ -23,11 +23,10 @@ public class AudioSource : Behaviour {
     double started = double.NaN;
     /// <summary>A clip plays from the moment Play is called and follows the simulated clock until it ends.</summary>
     public bool isPlaying => clip && !double.IsNaN(started) && time < clip!.length;
-    public float time { get => isPlayingClock ? (float)(Time.realtimeSinceStartupAsDouble - started) : 0; set => started = Time.realtimeSinceStartupAsDouble - value; }
-    bool isPlayingClock => !double.IsNaN(started);
+    public float time { get => double.IsNaN(started) ? 0 : (float)(Time.realtimeSinceStartupAsDouble - started); set => started = Time.realtimeSinceStartupAsDouble - value; }
     public int timeSamples => (int)(time * (clip ? clip!.frequency : 0));
-    public void Play() { started = Time.realtimeSinceStartupAsDouble; EngineLoop.Print("sound starts: " + clip?.name); }
-    public void Stop() { if (isPlaying) EngineLoop.Print("sound stops: " + clip!.name); started = double.NaN; }
+    public void Play() { started = Time.realtimeSinceStartupAsDouble; EngineLoop.Print($"sound starts: {clip?.name} ({(spatialBlend == 0 ? "2D" : "3D")}, volume {volume})"); }
+    public void Stop() { if (!double.IsNaN(started)) EngineLoop.Print("sound stops: " + clip?.name); started = double.NaN; }
     public void PlayOneShot(AudioClip clip) => EngineLoop.Print("sound: " + clip.name);
     public void SetCustomCurve(AudioSourceCurveType type, AnimationCurve curve) => rolloff = curve;
     public AnimationCurve GetCustomCurve(AudioSourceCurveType type) => rolloff;
