@@ -51,7 +51,7 @@ public sealed class Peer {
 
         foreach (var id in new[] { 1, 2 }) {
             var avatar = Make("Player " + id, null, false, typeof(PhotonView), typeof(PlayerHealth), typeof(PlayerTumble), typeof(AudioSource), typeof(PlayerVoiceChat), typeof(PhysGrabber), typeof(PlayerAvatar));
-            avatar.GetComponent<PhotonView>()!.ViewID = id * 1000 + 1;
+            avatar.GetComponent<PhotonView>()!.ViewID = id * 1000 + 1; avatar.GetComponent<AudioSource>()!.spatialBlend = 1;
             avatar.transform.position = new Vector3(3 * (id - 1), 0, 0);
             Make("Death head", avatar.transform, false, typeof(PlayerDeathHead)).transform.localPosition = new Vector3(0, 0.3f, 0);
             if (id == actor) Make("Main camera", avatar.transform, typeof(Camera));

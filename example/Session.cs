@@ -8,14 +8,15 @@ public sealed class Session : IDisposable {
     public const float FrameSeconds = 0.05f;
     readonly TextWriter output;
     readonly List<(Action<string[]> Step, Action<float> Frame, Action Quit)> peers = new();
+    /// <summary>The wire between the peers: sender, receivers, kind, payload and send time of each packet.</summary>
+    public List<object[]> Packets { get; } = new();
 
     /// <summary>Builds both peers with their config under root; without a donor the tracker has no battery.</summary>
     public Session(TextWriter output, string root, bool donor = true) {
         this.output = output;
-        var packets = new List<object[]>();
         foreach (var actor in new[] { 1, 2 }) {
             var assembly = new PeerContext().LoadFromAssemblyPath(typeof(Session).Assembly.Location);
-            var peer = Activator.CreateInstance(assembly.GetType("Peer")!, actor, packets, output, root, donor)!;
+            var peer = Activator.CreateInstance(assembly.GetType("Peer")!, actor, Packets, output, root, donor)!;
             peers.Add((Bind<Action<string[]>>(peer, "Step"), Bind<Action<float>>(peer, "Frame"), Bind<Action>(peer, "Quit")));
         }
         Frames(FrameSeconds);
