@@ -59,7 +59,7 @@ public class PhysGrabObject : MonoBehaviour {
     public List<Transform> colliders = new();
     public float massOriginal;
     [MethodImpl(MethodImplOptions.NoInlining)]
-    void Awake() => massOriginal = GetComponent<Rigidbody>() is { } body ? body.mass : massOriginal;
+    void Awake() { }
 }
 public class PhysGrabObjectCollider : MonoBehaviour { }
 public class PhysGrabObjectBoxCollider : MonoBehaviour { public bool drawGizmos = true; }

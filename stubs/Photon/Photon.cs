@@ -12,7 +12,7 @@ namespace ExitGames.Client.Photon {
 }
 
 namespace Photon.Realtime {
-    public enum ReceiverGroup { Others, All, MasterClient }
+    public enum ReceiverGroup { Others, MasterClient }
     public class RaiseEventOptions { public ReceiverGroup Receivers; public int[]? TargetActors; }
     public class Player { public int ActorNumber { get; internal set; } }
     public class Room {
@@ -43,7 +43,6 @@ namespace Photon.Pun {
             => Send(options.TargetActors ?? Receivers(options.Receivers), "event", new[] { eventCode, content });
         internal static int[] Receivers(ReceiverGroup group) => CurrentRoom is null ? Array.Empty<int>() : group switch {
             ReceiverGroup.MasterClient => new[] { MasterClient!.ActorNumber },
-            ReceiverGroup.All => CurrentRoom.Players.Select(player => player.ActorNumber).ToArray(),
             _ => CurrentRoom.Players.Where(player => player != LocalPlayer).Select(player => player.ActorNumber).ToArray() };
         internal static void Send(int[] receivers, string kind, object[] payload) {
             if (receivers.Length == 0) return;

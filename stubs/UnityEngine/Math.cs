@@ -10,7 +10,6 @@ public struct Vector3 {
     public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.x + b.x, a.y + b.y, a.z + b.z);
     public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.x - b.x, a.y - b.y, a.z - b.z);
     public static Vector3 operator *(Vector3 a, float k) => new(a.x * k, a.y * k, a.z * k);
-    public static Vector3 operator *(float k, Vector3 a) => a * k;
     public float magnitude => MathF.Sqrt(Dot(this, this));
     public Vector3 normalized => magnitude > 1e-5f ? this * (1 / magnitude) : zero;
     public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;

@@ -74,7 +74,6 @@ public sealed class GameObject : Object {
         return component;
     }
     public T? GetComponent<T>() => components.OfType<T>().FirstOrDefault();
-    public Component? GetComponent(Type type) => components.FirstOrDefault(type.IsInstanceOfType);
     public T? GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
     public T[] GetComponentsInChildren<T>(bool includeInactive = false) => Tree().Where(item => includeInactive || item.activeInHierarchy).SelectMany(item => item.components.OfType<T>()).ToArray();
     public T? GetComponentInParent<T>() { for (var node = transform; node; node = node.parent!) if (node.gameObject.GetComponent<T>() is { } found) return found; return default; }
