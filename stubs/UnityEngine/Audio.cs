@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine's audio types: AudioClip, AudioSource and UnityEngine.Audio's
-// AudioMixerGroup. Nothing is heard; a sound that starts is printed.
+// AudioMixerGroup. Nothing is heard; a sound that starts or stops is printed.
 namespace UnityEngine;
 
 public enum AudioRolloffMode { Logarithmic, Linear, Custom }
