@@ -11,7 +11,7 @@ public class RevivalServiceTests {
     }
     double now; readonly World world = new(); readonly RevivalService service;
     public RevivalServiceTests() { service = new RevivalService(new Settings(holdSeconds: 1), world, () => now); service.RegisterItem("d"); }
-    Result HoldUntil(double end, int actor = 1, int target = 2, string item = "d") { Result result; do { result = service.Hold(actor, item, target); now += .25; } while (now <= end + 1e-9); return result; }
+    Result HoldUntil(double end) { Result result; do { result = service.Hold(1, "d", 2); now += .25; } while (now <= end + 1e-9); return result; }
 
     [Fact] public void AHoldChargesThenRevivesAndTakesTheCost() {
         Assert.Equal(Outcome.Charging, service.Hold(1, "d", 2).Outcome);

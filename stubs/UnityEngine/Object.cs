@@ -171,11 +171,11 @@ public static class EngineLoop {
                 behaviour.started = true;
                 if (behaviour.Call("Start") is IEnumerator routine && routine.MoveNext()) { behaviour.routine = routine; behaviour.routineFrame = frame; }
             }
-        foreach (var behaviour in behaviours) if (behaviour && behaviour.isActiveAndEnabled) behaviour.Call("Update");
+        void Each(string message) { foreach (var behaviour in behaviours) if (behaviour && behaviour.isActiveAndEnabled) behaviour.Call(message); }
+        Each("Update");
         foreach (var behaviour in behaviours)
             if (behaviour && behaviour.isActiveAndEnabled && behaviour.routine is { } routine && behaviour.routineFrame < frame && !routine.MoveNext()) behaviour.routine = null;
-        foreach (var behaviour in behaviours) if (behaviour && behaviour.isActiveAndEnabled) behaviour.Call("LateUpdate");
-        foreach (var behaviour in behaviours) if (behaviour && behaviour.isActiveAndEnabled) behaviour.Call("OnGUI");
+        Each("LateUpdate"); Each("OnGUI");
     }
 }
 
