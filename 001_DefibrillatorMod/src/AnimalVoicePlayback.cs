@@ -72,10 +72,10 @@ public sealed class AnimalVoicePlayback : MonoBehaviour
         // of 0.3 gives a volume of 0.6.
         playback.source.volume = authored * (GameAccess.IsLocal(player) ? 1f : Mathf.Clamp01((float)voiceGain.GetValue(voiceChat) * 2f));
         active[targetId] = playback;
-        playback.source.Play();
-        // The seek comes after Play so that a late join starts mid-clip and every client stays in
-        // sync.
-        playback.source.time = Mathf.Max(0, (float)late);
+        // A start time still ahead is waited for. Otherwise the seek comes after Play so that a late
+        // join starts mid-clip and every client stays in sync.
+        if (late < 0) playback.source.PlayDelayed((float)-late);
+        else { playback.source.Play(); playback.source.time = (float)late; }
     }
 
     /// <summary>
@@ -86,7 +86,8 @@ public sealed class AnimalVoicePlayback : MonoBehaviour
 
     private void Update()
     {
-        if (!Playing) { Stop(id); return; }
+        // A playback already replaced is destroyed only at frame end; stopping by id would end its successor.
+        if (!Playing) { if (active.GetValueOrDefault(id) == this) Stop(id); return; }
         transform.position = voice!.transform.position;
         source!.outputAudioMixerGroup = voice.mixerMicrophoneSound; // Tracks mute and loudness without mutating permanent mixer state.
 

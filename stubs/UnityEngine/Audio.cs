@@ -26,6 +26,7 @@ public class AudioSource : Behaviour {
     public float time { get => double.IsNaN(started) ? 0 : (float)(Time.realtimeSinceStartupAsDouble - started); set => started = Time.realtimeSinceStartupAsDouble - value; }
     public int timeSamples => (int)(time * (clip ? clip!.frequency : 0));
     public void Play() { started = Time.realtimeSinceStartupAsDouble; EngineLoop.Print($"sound starts: {clip?.name} ({(spatialBlend == 0 ? "2D" : "3D")}, volume {volume})"); }
+    public void PlayDelayed(float delay) { Play(); started += delay; }
     public void Stop() { if (!double.IsNaN(started)) EngineLoop.Print("sound stops: " + clip?.name); started = double.NaN; }
     public void PlayOneShot(AudioClip clip) => EngineLoop.Print("sound: " + clip.name);
     public void SetCustomCurve(AudioSourceCurveType type, AnimationCurve curve) => rolloff = curve;
