@@ -67,10 +67,9 @@ public sealed class AnimalVoicePlayback : MonoBehaviour
         if (native.rolloffMode == AudioRolloffMode.Custom)
             playback.source.SetCustomCurve(AudioSourceCurveType.CustomRolloff, native.GetCustomCurve(AudioSourceCurveType.CustomRolloff));
         playback.source.outputAudioMixerGroup = voiceChat.mixerMicrophoneSound;
-        var authored = VoiceDebuffs.AnimalVolume;
         // Remote volume follows that player's voice gain, doubled and clamped. For example, a gain
         // of 0.3 gives a volume of 0.6.
-        playback.source.volume = authored * (GameAccess.IsLocal(player) ? 1f : Mathf.Clamp01((float)voiceGain.GetValue(voiceChat) * 2f));
+        playback.source.volume = VoiceDebuffs.AnimalVolume * (GameAccess.IsLocal(player) ? 1f : Mathf.Clamp01((float)voiceGain.GetValue(voiceChat) * 2f));
         active[targetId] = playback;
         // A start time still ahead is waited for. Otherwise the seek comes after Play so that a late
         // join starts mid-clip and every client stays in sync.

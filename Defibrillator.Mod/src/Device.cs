@@ -18,7 +18,7 @@ public sealed class Device : MonoBehaviour
     internal ItemBattery? Battery;
     internal Photon.Pun.PhotonView? View;
     private PhysGrabObject? physical;
-    private Defibrillator.Core.RevivalService? registeredWith;
+    private RevivalService? registeredWith;
     private string registeredId = "";
     private bool started;
     private float nextInput;

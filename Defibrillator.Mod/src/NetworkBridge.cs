@@ -19,7 +19,7 @@ namespace Defibrillator.Mod {
             => channel=new REPOLib.Modules.NetworkedEvent(Protocol,Receive);
 
         internal void ResetLocalInput() {
-            foreach(var item in Device.Active.Cast<Device>()) {
+            foreach(var item in Device.Active) {
                 if(item && item.Ready) item.ResetInput();
             }
         }
@@ -102,7 +102,7 @@ namespace Defibrillator.Mod {
                         ||float.IsInfinity(progress)||battery<0||battery>100
                         ||PhotonNetwork.MasterClient==null
                         ||packet.Sender!=PhotonNetwork.MasterClient.ActorNumber) return;
-                    var target=Device.Active.Cast<Device>().FirstOrDefault(item=>item&&item.Ready&&item.NetworkId==id);
+                    var target=Device.Active.FirstOrDefault(item=>item&&item.Ready&&item.NetworkId==id);
                     if(target) target.Feedback(actor,(Outcome)outcome,progress,battery);
                     return;
                 }
@@ -113,7 +113,7 @@ namespace Defibrillator.Mod {
                     || !(data[4] is int patientId) || !SemiFunc.IsMasterClientOrSingleplayer()) return;
                 var player=GameAccess.FindPlayer(operatorId);
                 if(!player||player.photonView.OwnerActorNr!=packet.Sender) return;
-                var device=Device.Active.Cast<Device>().FirstOrDefault(item=>item&&item.Ready&&item.NetworkId==itemId);
+                var device=Device.Active.FirstOrDefault(item=>item&&item.Ready&&item.NetworkId==itemId);
                 if(device) Handle(device,operatorId,patientId,type==1);
             } catch(Exception error) {
                 // Any exception while handling a packet cancels every active revival rather than
@@ -144,8 +144,8 @@ namespace Defibrillator.Mod {
             // through Feedback.
             if(SemiFunc.IsMultiplayer())
                 channel.RaiseEvent(new object[]{Protocol,2,device.NetworkId,actor,(int)result.Outcome,(float)result.Progress,
-                    result.Charge},REPOLib
-                    .Modules.NetworkingEvents.RaiseOthers,SendOptions.SendReliable);
+                    result.Charge},
+                    REPOLib.Modules.NetworkingEvents.RaiseOthers,SendOptions.SendReliable);
         }
 
         /// <summary>
@@ -156,8 +156,7 @@ namespace Defibrillator.Mod {
             if(!SemiFunc.IsMultiplayer()) return;
             channel.RaiseEvent(new object[]{Protocol,3,target,effect.Pitch,effect.VoiceExpiresAt,effect.NextShockAt,effect.ShockInterval,effect.Round,
                 effect.Token,effect.Sequence,effect.NextAnimalAt,effect.AnimalInterval,effect.AnimalSequence},
-                options??REPOLib.Modules.NetworkingEvents
-                    .RaiseOthers,SendOptions.SendReliable);
+                options??REPOLib.Modules.NetworkingEvents.RaiseOthers,SendOptions.SendReliable);
         }
         internal void RequestVoiceSnapshot()
             => channel.RaiseEvent(new object[]{Protocol,4},
