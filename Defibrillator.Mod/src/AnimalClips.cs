@@ -12,11 +12,11 @@ internal static class AnimalClips
 {
     internal static bool Ready { get; private set; }
     internal static readonly string[] Names = { "sheep", "cat", "dog", "horse" };
-    private static readonly AudioClip?[] clips = new AudioClip[4];
+    private static readonly AudioClip?[] clips = new AudioClip[Names.Length];
     /// <summary>
     /// The PCM is kept so the level can be worked out from the samples instead of the microphone.
     /// </summary>
-    private static readonly PcmWave[] data = new PcmWave[4];
+    private static readonly PcmWave[] data = new PcmWave[Names.Length];
 
     internal static void Load()
     {

@@ -37,8 +37,8 @@ internal static class DevicePhysics
             child.transform.SetParent(prefab.transform, false);
             // Geometry is authored at twice the final size; both centre and size are halved, e.g.
             // a box at X=0.2, Width=0.1 lands at 0.1 with size 0.05.
-            child.transform.localPosition = new Vector3(box.X, box.Y, box.Z) * 0.5f;
-            child.AddComponent<BoxCollider>().size = new Vector3(box.Width, box.Height, box.Depth) * 0.5f;
+            child.transform.localPosition = new Vector3(box.X, box.Y, box.Z) * DeviceGeometry.ModelScale;
+            child.AddComponent<BoxCollider>().size = new Vector3(box.Width, box.Height, box.Depth) * DeviceGeometry.ModelScale;
             child.AddComponent<PhysGrabObjectCollider>();
             child.AddComponent<PhysGrabObjectBoxCollider>().drawGizmos = false;
         }
@@ -46,7 +46,7 @@ internal static class DevicePhysics
         // Copied donors may be huge or physically inert. Normalize the new device here,
         // while it still belongs to the inactive storage parent; never touch vanilla items.
         var body = prefab.GetComponent<Rigidbody>();
-        body.mass = 3f;
+        body.mass = DeviceGeometry.MassKg;
         body.useGravity = true;
         body.linearDamping = 0.35f;
         body.angularDamping = 1f;
@@ -54,7 +54,7 @@ internal static class DevicePhysics
         body.centerOfMass = new Vector3(0f, -0.015f, 0f);
         // Kept equal to body.mass so the game's mass restore does not bring back the donor's
         // weight.
-        physGrabObject.massOriginal = 3f;
+        physGrabObject.massOriginal = DeviceGeometry.MassKg;
 
         // Donor preset/value assets can override the values set above when the game copies
         // or initializes item state. Assign a private preset to the copy.
@@ -67,7 +67,7 @@ internal static class DevicePhysics
                 ? Object.Instantiate(itemPhysics.physAttributePreset)
                 : ScriptableObject.CreateInstance<PhysAttribute>();
             preset.name = "Industrial Defibrillator physics";
-            preset.mass = 3f;
+            preset.mass = DeviceGeometry.MassKg;
             itemPhysics.physAttributePreset = preset;
         }
 
@@ -85,7 +85,7 @@ internal static class DevicePhysics
             volume.currentSize = new Vector3(0.35f, 0.24f, 0.13f);
         }
         foreach (var itemVolume in prefab.GetComponentsInChildren<ItemVolume>(true))
-            itemVolume.transform.position = prefab.transform.TransformPoint(new Vector3(0f, -0.07875f, 0f));
+            itemVolume.transform.position = prefab.transform.TransformPoint(new Vector3(0f, DeviceGeometry.FloorY, 0f));
 
         // SpawnShopItem repeatedly adds this vector to the yet-unsimulated item's current
         // position. It must span the inactive donor bottom to the final emitter marker.

@@ -25,7 +25,7 @@ namespace Defibrillator.Mod {
             }
             var root=new GameObject("Original Industrial Defibrillator Model");
             root.layer=prefab.layer;root.transform.SetParent(prefab.transform,false);
-            root.transform.localPosition=Vector3.zero;root.transform.localScale=Vector3.one*.5f;
+            root.transform.localPosition=Vector3.zero;root.transform.localScale=Vector3.one*Core.DeviceGeometry.ModelScale;
             var orange=Material(new Color(.83f,.30f,.055f),sourceMaterial);
             var black=Material(new Color(.055f,.063f,.067f),sourceMaterial);
             var steel=Material(new Color(.58f,.63f,.65f),sourceMaterial);

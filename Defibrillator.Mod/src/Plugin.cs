@@ -33,11 +33,11 @@ public sealed class Plugin : BaseUnityPlugin {
             // This revision marker is what keeps the migration one-time. If a user sets it back
             // below 1, the price and cost migration runs again on their current values.
             var balanceRevision = Config.Bind("Internal", "BalanceRevision", 0, "One-time migration of legacy free-price / four-use test defaults. Keep this value after upgrading.");
-            if (balanceRevision.Value < 1) {
+            if (balanceRevision.Value < BalanceMigration.Revision) {
                 var (migratedPrice, migratedCost) = BalanceMigration.Apply(balanceRevision.Value, price.Value, costPercent.Value);
                 price.Value = migratedPrice;
                 costPercent.Value = migratedCost;
-                balanceRevision.Value = 1;
+                balanceRevision.Value = BalanceMigration.Revision;
                 // Save straight away, so the migration is not repeated on the next launch even if
                 // a later step throws.
                 Config.Save();
@@ -99,7 +99,7 @@ public sealed class Plugin : BaseUnityPlugin {
             Network = new NetworkBridge();
             harmony = new Harmony(Id);
             harmony.PatchAll(typeof(Plugin).Assembly);
-            Logger.LogInfo("Industrial Defibrillator 0.1.5 loaded. Target: R.E.P.O. 0.5.1 / REPOLib 4.3.0. In-game validation required.");
+            Logger.LogInfo($"Industrial Defibrillator {Version} loaded. Target: R.E.P.O. 0.5.1 / REPOLib 4.3.0. In-game validation required.");
         } catch (Exception error) {
             // Any failure leaves the plugin inert. Operational turns false, Update returns early,
             // and already applied patches are removed.
